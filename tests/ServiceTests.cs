@@ -17,6 +17,7 @@ namespace PrintManagerController.Tests
 		private static readonly string bin = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/') + "/";
 		private readonly string temp = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
 		private readonly List<Process> processes = new List<Process>();
+		private static readonly string[] schedulerRestarted = { "Print Scheduler got command 252", "Print Scheduler Stopped", "Print Scheduler Running" };
 
 		public void Dispose()
 		{
@@ -74,7 +75,7 @@ namespace PrintManagerController.Tests
 			run("PrintScheduler", 0);
 			baseline("PrintScheduler", "100000000");
 			install("Print Scheduler", "Running");
-			Assert.Equal(new[] { "Print Scheduler got command 252", "Print Scheduler Stopped", "Print Scheduler Running" }, host("stop"));
+			Assert.Equal(schedulerRestarted, host("stop"));
 
 			// Without the command delivered, nothing is stopped.
 			install("Print Scheduler", "Paused");
@@ -95,7 +96,7 @@ namespace PrintManagerController.Tests
 
 			// No baseline: the working set is over 50,000,000 bytes.
 			baseline("PrintScheduler", "");
-			Assert.Equal(new[] { "Print Scheduler got command 252", "Print Scheduler Stopped", "Print Scheduler Running" }, host("stop"));
+			Assert.Equal(schedulerRestarted, host("stop"));
 		}
 
 		[Fact]
