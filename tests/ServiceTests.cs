@@ -135,8 +135,8 @@ namespace PrintManagerController.Tests
 
 		private void baseline(string process, string text)
 		{
-			Directory.CreateDirectory(string.Format("{0}/Enterprise/ZXP/{1}", dataPath, process));
-			File.WriteAllText(string.Format("{0}/Enterprise/ZXP/{1}/Startup.txt", dataPath, process), text);
+			string folder = Directory.CreateDirectory(string.Format("{0}/Enterprise/ZXP/{1}", dataPath, process)).FullName;
+			File.WriteAllText(folder + "/Startup.txt", text);
 		}
 
 		// A copy of perl under the process name, holding a string of the given length.
