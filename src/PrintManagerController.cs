@@ -402,7 +402,14 @@ namespace PrintManagerController
 						 50000000);
 			// The timer fires once per arming, so without this the scheduler check would never
 			// repeat.
-			setPSTimerInterval();
+			try
+			{
+				setPSTimerInterval();
+			}
+			catch (ObjectDisposedException)
+			{
+				// OnStop disposed the timer while this check ran, so it is not re-armed.
+			}
 		}
 
 		/// <summary>

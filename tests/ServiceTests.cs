@@ -49,6 +49,12 @@ namespace PrintManagerController.Tests
 			Assert.All(entries, entry => Assert.Contains("Source: Print Manager Service Controller", entry));
 			Assert.EndsWith("Service started successfully.", entries[0]);
 			Assert.EndsWith("Service stopped successfully.", entries[1]);
+
+			// A daily scheduler check still running at the stop ends without re-arming the disposed timer.
+			PrintManagerController controller = new PrintManagerController();
+			controller.Start(null);
+			typeof(PrintManagerController).GetMethod("OnStop", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(controller, null);
+			typeof(PrintManagerController).GetMethod("printSchedulerMonitor", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(controller, new object[] { null });
 		}
 
 		[Fact]
