@@ -37,7 +37,7 @@ namespace PrintManagerController
 			serviceInstaller1.DisplayName = "Print Manager Service Controller";
 			serviceInstaller1.ServiceName = "Print Manager Service Controller";
 			serviceInstaller1.StartType = ServiceStartMode.Automatic;
-			base.Installers.AddRange(new Installer[2] { serviceProcessInstaller1, serviceInstaller1 });
+			base.Installers.AddRange(new Installer[] { serviceProcessInstaller1, serviceInstaller1 });
 		}
 
 		public ProjectInstaller()
