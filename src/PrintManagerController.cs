@@ -499,7 +499,7 @@ namespace PrintManagerController
 		private long getInitialMemUsage(string srvcName)
 		{
 			string dataPath = string.Format(@"{0}\Fabrikam Devices\Enterprise\ZXP",
-											Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData).ToString());
+											Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData));
 
 			long memUsage = 0;
 			string fileName = string.Empty;
