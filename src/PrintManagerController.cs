@@ -418,10 +418,10 @@ namespace PrintManagerController
 		private void setPSTimerInterval()
 		{
 			TimeSpan interval;
-			DateTime nextDay = DateTime.Today;
+			DateTime today = DateTime.Today;
 
 			// Time to midnight plus 5 minutes, e.g. at 22:30:00 this gives 1:35:00.
-			interval = nextDay.AddDays(1).Subtract(DateTime.Now).Add(new TimeSpan(0, 5, 0)); // 5 after midnight
+			interval = today.AddDays(1).Subtract(DateTime.Now).Add(new TimeSpan(0, 5, 0)); // 5 after midnight
 
 			if (printSchedulerTimer == null)
 			{
